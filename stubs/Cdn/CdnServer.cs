@@ -41,7 +41,7 @@ public sealed class CdnServer : IDisposable
         Publish(Path.GetFullPath(folder));
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
-        _ = Serve();
+        for (var thread = 0; thread < 8; thread++) new Thread(Serve) { IsBackground = true }.Start();
     }
 
     void Publish(string folder)
@@ -116,14 +116,17 @@ public sealed class CdnServer : IDisposable
         return new StreamReader(stream).ReadToEnd().Trim();
     }
 
-    async Task Serve()
+    // Eight threads each wait in the blocking GetContext and answer what they get. Under Wine the
+    // overlapped completion of GetContextAsync corrupts memory, and requests that arrive while no
+    // thread waits can be lost.
+    void Serve()
     {
         while (true)
         {
             HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception failure) when (failure is HttpListenerException or ObjectDisposedException) { return; }
-            _ = Task.Run(() => Answer(context));
+            try { context = listener.GetContext(); }
+            catch (Exception failure) when (failure is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
+            Answer(context);
         }
     }
 
