@@ -77,9 +77,9 @@ public partial class MainWindow : Window
             }
         }
         await new GameUpdater(folder!, cdn).Apply(release, repair, new Progress<UpdateProgress>(Report), closing.Token);
-        Installation.InstallShortcut(folder!, identity.Version, release.Launcher);
         ready = true;
         ListBackups();
+        Installation.InstallShortcut(folder!, identity.Version, release.Launcher);
     }
 
     void Report(UpdateProgress update)

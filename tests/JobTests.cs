@@ -96,7 +96,7 @@ public class JobTests
         var source = Folder();
         Put(source, "cdn.json", Settings);
         var game = File.ReadAllBytes(Path.Combine(Environment.SystemDirectory, "hostname.exe"));
-        Put(source, "System/game.exe", "");
+        Directory.CreateDirectory(Path.Combine(source, "System"));
         File.WriteAllBytes(Path.Combine(source, "System/game.exe"), game);
         var folder = new GameFolder(Folder());
         var release = await Apply(source, folder);
