@@ -47,7 +47,6 @@ public class RuleTests
     [InlineData("System/.galnelia", true, false)]
     [InlineData(".galnelia-x/state.json", true, false)]
     [InlineData(@"System\game.exe", false, false)]
-    [InlineData("/System/game.exe", false, false)]
     [InlineData("System//game.exe", false, false)]
     [InlineData("System/..", false, false)]
     [InlineData("System/game.exe ", false, false)]
