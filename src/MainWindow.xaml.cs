@@ -116,11 +116,11 @@ public partial class MainWindow : Window
         {
             await job();
         }
-        catch (Exception failure) when (!closing.IsCancellationRequested)
+        catch (Exception failure)
         {
-            MessageText.Text = failure.Message;
+            // Work cut short by closing the window has nothing left to report.
+            if (!closing.IsCancellationRequested) MessageText.Text = failure.Message;
         }
-        catch (Exception) { }
         Enable(true);
     }
 

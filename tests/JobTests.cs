@@ -8,14 +8,10 @@ namespace Galnelia.Windows.Tests;
 // class run one after another, as they share the player's settings file.
 public class JobTests
 {
-    const string Settings = """{"version":"1","executable":"System/game.exe","notes":"Primeira"}""";
-
     [Fact]
     public async Task InstallUpdateResumeAndRetire()
     {
-        var source = Folder();
-        Put(source, "cdn.json", Settings);
-        Put(source, "System/game.exe", "MZ jogo");
+        var source = Source();
         Put(source, "data.txt", string.Concat(Enumerable.Repeat("Volume=5\r\n", 2000)));
         Put(source, "old.txt", "antigo");
         var folder = new GameFolder(Path.Combine(Folder(), "Jogo"));
@@ -47,9 +43,7 @@ public class JobTests
     [Fact]
     public async Task RepairPutsBackAChangedFile()
     {
-        var source = Folder();
-        Put(source, "cdn.json", Settings);
-        Put(source, "System/game.exe", "MZ jogo");
+        var source = Source();
         var folder = new GameFolder(Folder());
         await Apply(source, folder);
         var path = folder.Resolve("System/game.exe");
@@ -66,9 +60,7 @@ public class JobTests
     [Fact]
     public async Task PlayerConfigIsMergedForcedAndRestored()
     {
-        var source = Folder();
-        Put(source, "cdn.json", """{"version":"1","executable":"System/game.exe","notes":"","files":{"User.ini":{"once":true,"merge":"1"},"Option.ini":{"once":true,"force":"1"}}}""");
-        Put(source, "System/game.exe", "MZ jogo");
+        var source = Source("""{"version":"1","executable":"System/game.exe","notes":"","files":{"User.ini":{"once":true,"merge":"1"},"Option.ini":{"once":true,"force":"1"}}}""");
         Put(source, "User.ini", "[Game]\r\nA=1\r\n");
         Put(source, "Option.ini", "Video=1\r\n");
         var folder = new GameFolder(Folder());
@@ -93,10 +85,8 @@ public class JobTests
     [Fact]
     public async Task PlayRefusesAChangedGameAndStartsAnIntactOne()
     {
-        var source = Folder();
-        Put(source, "cdn.json", Settings);
+        var source = Source();
         var game = File.ReadAllBytes(Path.Combine(Environment.SystemDirectory, "hostname.exe"));
-        Directory.CreateDirectory(Path.Combine(source, "System"));
         File.WriteAllBytes(Path.Combine(source, "System/game.exe"), game);
         var folder = new GameFolder(Folder());
         var release = await Apply(source, folder);
@@ -113,9 +103,7 @@ public class JobTests
     [Fact]
     public async Task TamperedManifestOrSignatureIsRefused()
     {
-        var source = Folder();
-        Put(source, "cdn.json", Settings);
-        Put(source, "System/game.exe", "MZ jogo");
+        var source = Source();
         using var stand = new Stand(source);
         var manifest = stand.Server.Served["live/manifest.json"];
         var signature = stand.Server.Served["live/manifest.json.sig"];
@@ -133,9 +121,7 @@ public class JobTests
     [Fact]
     public async Task LauncherUpdateIsOfferedOnceAndConfirmed()
     {
-        var source = Folder();
-        Put(source, "cdn.json", """{"version":"1","executable":"System/game.exe","notes":"","launcher":{"file":"NorteVex.exe","version":"2.0.0"}}""");
-        Put(source, "System/game.exe", "MZ jogo");
+        var source = Source("""{"version":"1","executable":"System/game.exe","notes":"","launcher":{"file":"NorteVex.exe","version":"2.0.0"}}""");
         Put(source, "NorteVex.exe", "MZ launcher novo");
         using var stand = new Stand(source);
         var release = await stand.Cdn.Current(Token);

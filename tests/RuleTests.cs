@@ -83,31 +83,27 @@ public class RuleTests
     [Fact]
     public async Task CdnRefusesALongerDownloadAndAWrongRange()
     {
-        var source = Folder();
-        Put(source, "cdn.json", """{"version":"1","executable":"System/game.exe","notes":""}""");
-        Put(source, "System/game.exe", "MZ jogo completo");
-        using var stand = new Stand(source);
+        using var stand = new Stand(Source());
         var file = (await stand.Cdn.Current(Token)).Files.Single();
         var key = Release.ObjectKey(file.Sha256);
         var body = stand.Server.Served[key];
-
-        stand.Server.Served[key] = [.. body, .. "!!"u8];
-        var part = Path.Combine(Folder(), "longer.part");
-        using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(Token))
+        // A refused answer is retried until the caller gives up.
+        async Task Retried(string part)
         {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(Token);
             timeout.CancelAfter(TimeSpan.FromSeconds(2));
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => stand.Cdn.Download(file.Sha256, file.Size, part, _ => { }, timeout.Token));
         }
+
+        stand.Server.Served[key] = [.. body, .. "!!"u8];
+        var part = Path.Combine(Folder(), "longer.part");
+        await Retried(part);
         Assert.True(new FileInfo(part).Length <= file.Size);
 
         stand.Server.Served[key] = body[..^2];
         part = Path.Combine(Folder(), "range.part");
         File.WriteAllBytes(part, body[..4]);
-        using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(Token))
-        {
-            timeout.CancelAfter(TimeSpan.FromSeconds(2));
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => stand.Cdn.Download(file.Sha256, file.Size, part, _ => { }, timeout.Token));
-        }
+        await Retried(part);
         Assert.Equal(4, new FileInfo(part).Length);
     }
 }

@@ -24,6 +24,17 @@ sealed class Stand : IDisposable
 
     internal static string Folder() => Directory.CreateTempSubdirectory("galnelia-").FullName;
 
+    internal const string Settings = """{"version":"1","executable":"System/game.exe","notes":"Primeira"}""";
+
+    // A release folder with the stand-in's settings and a game executable.
+    internal static string Source(string settings = Settings)
+    {
+        var source = Folder();
+        Put(source, "cdn.json", settings);
+        Put(source, "System/game.exe", "MZ jogo");
+        return source;
+    }
+
     internal static void Put(string folder, string relative, string text)
     {
         var path = Path.Combine(folder, relative);
