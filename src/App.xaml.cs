@@ -172,6 +172,8 @@ internal sealed class Cdn : IDisposable
                 progress(size);
                 return;
             }
+            // A part at the signed size that fails the hash holds wrong bytes, so it starts over.
+            if (Length(part) == size) File.Delete(part);
             var before = Length(part);
             // A part longer than the signed size cannot be resumed by appending.
             if (before > size) throw new IOException("Uma parte maior que o arquivo assinado foi encontrada.");

@@ -26,10 +26,17 @@ public class JobTests
             var data = File.ReadAllBytes(Path.Combine(source, "data.txt"));
             var part = Path.Combine(Folder(), "data.part");
             File.WriteAllBytes(part, data[..1000]);
+            var hash = release.Files.Single(file => file.Path == "data.txt").Sha256;
             var offsets = new List<long>();
-            await stand.Cdn.Download(release.Files.Single(file => file.Path == "data.txt").Sha256, data.Length, part, offsets.Add, Token);
+            await stand.Cdn.Download(hash, data.Length, part, offsets.Add, Token);
             Assert.Equal(data, File.ReadAllBytes(part));
             Assert.DoesNotContain(offsets, offset => offset < 1000);
+            // Stale bytes in a part are replaced, not resumed endlessly.
+            File.WriteAllBytes(part, new byte[1000]);
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(20));
+            await stand.Cdn.Download(hash, data.Length, part, _ => { }, timeout.Token);
+            Assert.Equal(data, File.ReadAllBytes(part));
         }
 
         File.Delete(Path.Combine(source, "old.txt"));
