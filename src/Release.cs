@@ -116,10 +116,10 @@ internal sealed record Release(
 			}
 			// Device names are matched on the text before the first dot, so "nul.txt" and
 			// "COM1.log" are rejected too.
-			string base_ = component.Split('.')[0].ToUpperInvariant();
-			if (base_ is "CON" or "PRN" or "AUX" or "NUL" or "CONIN$" or "CONOUT$" ||
-				base_.Length == 4 && (base_.StartsWith("COM") || base_.StartsWith("LPT")) &&
-				(char.IsDigit(base_[3]) || base_[3] is '¹' or '²' or '³'))
+			string stem = component.Split('.')[0].ToUpperInvariant();
+			if (stem is "CON" or "PRN" or "AUX" or "NUL" or "CONIN$" or "CONOUT$" ||
+				stem.Length == 4 && (stem.StartsWith("COM") || stem.StartsWith("LPT")) &&
+				(char.IsDigit(stem[3]) || stem[3] is '¹' or '²' or '³'))
 			{
 				return false;
 			}
