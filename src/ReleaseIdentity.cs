@@ -11,16 +11,16 @@ internal sealed record ReleaseIdentity(Version Version, byte[] PublicKey)
 	/// </summary>
 	internal static ReleaseIdentity Read()
 	{
-		using System.IO.Stream stream = typeof(ReleaseIdentity).Assembly.GetManifestResourceStream("Galnelia.ReleaseIdentity")
-			?? throw new System.InvalidOperationException("O launcher foi compilado sem identidade de atualização.");
-		using var reader = new System.IO.StreamReader(stream);
+		using Stream stream = typeof(ReleaseIdentity).Assembly.GetManifestResourceStream("Galnelia.ReleaseIdentity")
+			?? throw new InvalidOperationException("O launcher foi compilado sem identidade de atualização.");
+		using var reader = new StreamReader(stream);
 		string header = reader.ReadLine() ?? "";
 		byte[] key = Convert.FromBase64String(reader.ReadLine() ?? "");
 		// Ed25519 public keys are exactly 32 bytes.
-		if (key.Length != 32 || !header.StartsWith("GALNELIA_LAUNCHER[", System.StringComparison.Ordinal) ||
+		if (key.Length != 32 || !header.StartsWith("GALNELIA_LAUNCHER[", StringComparison.Ordinal) ||
 			!header.EndsWith(']') || !Version.TryParse(header["GALNELIA_LAUNCHER[".Length..^1], out Version? version))
 		{
-			throw new System.IO.InvalidDataException("Identidade do launcher inválida.");
+			throw new InvalidDataException("Identidade do launcher inválida.");
 		}
 		return new ReleaseIdentity(version!, key);
 	}
