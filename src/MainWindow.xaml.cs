@@ -46,7 +46,6 @@ public partial class MainWindow : Window
     void Open(string path)
     {
         folder = new GameFolder(path);
-        ready = false;
         FolderText.Text = "Pasta do jogo: " + folder.Root;
         ListBackups();
     }

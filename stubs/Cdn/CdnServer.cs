@@ -160,7 +160,6 @@ public sealed class CdnServer : IDisposable
                 response.StatusCode = 206;
                 response.Headers["Content-Range"] = $"bytes {from}-{body.Length - 1}/{body.Length}";
             }
-            else from = 0;
             response.ContentLength64 = body.Length - from;
             response.OutputStream.Write(body, from, body.Length - from);
         }
